@@ -71,7 +71,7 @@ public class SubassemblyTests : IDisposable
         Run();
         File.WriteAllText(Template, File.ReadAllText(Template).Replace(".xaml", ".new"));
         File.SetLastWriteTime(Template, File.GetLastWriteTime(Proxy).AddSeconds(1));
-        Assert.Contains("Draw: CH_EN_Beschriftung_QP_V2020, 478990073d144d65ac47d2976ab46ac3.new", Run().output);
+        Assert.Contains("Draw" + Values.Replace(".xaml", ".new"), Run().output);
     }
 
     [Fact]
