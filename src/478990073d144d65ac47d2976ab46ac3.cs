@@ -42,6 +42,7 @@ namespace Subassembly
             }
             else
             {
+                InitializeMethods(proxyDllPath);
                 return;
             }
 

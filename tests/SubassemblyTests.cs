@@ -66,6 +66,14 @@ public class SubassemblyTests : IDisposable
     }
 
     [Fact]
+    public void Proxy_WithoutTheTemplate_IsLoaded()
+    {
+        Run();
+        File.Delete(Template);
+        Assert.Contains("Draw" + Values, Run().output);
+    }
+
+    [Fact]
     public void Proxy_OlderThanTheTemplate_IsCompiledAgain()
     {
         Run();
