@@ -17,12 +17,6 @@ namespace Subassembly
 
         static CH_EN_Beschriftung_QP_V2020()
         {
-            _subassemblyProxy = null;
-            _DrawMethod = null;
-            _GetLogicalNamesMethod = null;
-            _GetInputParametersMethod = null;
-            _GetOutputParametersMethod = null;
-
             string assemblyDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string proxyDllPath = Path.Combine(assemblyDir, "478990073d144d65ac47d2976ab46ac3_Proxy.dll");
             string applicationDir = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
