@@ -119,9 +119,5 @@ namespace Subassembly
         {
             _GetInputParametersMethod.Invoke(_subassemblyProxy, null);
         }
-
-        public CH_EN_Beschriftung_QP_V2020()
-        {
-        }
     }
 }
